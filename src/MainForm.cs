@@ -31,9 +31,9 @@ public sealed class MainForm : Form
     readonly KeyBox[] _keys;
     readonly Select[] _pads;
     readonly PadView _padView = new() { Size = new Size(680, 170) };
-    readonly Slider _deadzone = new() { Location = new Point(120, 184), Width = 260, Max = 32767 };
-    readonly Check _vibration = new("Vibração") { Location = new Point(400, 189), Width = 120 };
-    readonly FlatBtn _testVibration = new("Testar vibração") { Location = new Point(530, 184) };
+    readonly Slider _deadzone = new() { Location = new Point(220, 184), Width = 230, Max = 32767 };
+    readonly Check _vibration = new("Vibração") { Location = new Point(470, 189), Width = 100 };
+    readonly FlatBtn _testVibration = new("Testar vibração") { Location = new Point(570, 184), Width = 110 };
     readonly Label _padStatus = new() { Location = new Point(0, 480), Size = new Size(680, 30), ForeColor = Theme.Text, Font = Theme.F(11) };
     readonly System.Windows.Forms.Timer _timer = new() { Interval = 30 };
     readonly CancellationTokenSource _closing = new();
