@@ -9,11 +9,18 @@ public class MainFormTests
         Environment.SetEnvironmentVariable("ZALRENIX_PAD", null);
     }
 
+    /// <summary>Shown off-screen, as `--shot` places it.</summary>
+    static MainForm Shown(int tab)
+    {
+        var f = new MainForm(tab) { StartPosition = FormStartPosition.Manual, Location = new Point(-3000, 0) };
+        f.Show();
+        return f;
+    }
+
     [Fact]
     public void NavItemsSwitchPagesAndABadTabOpensTheFirst()
     {
-        using var f = new MainForm(7) { StartPosition = FormStartPosition.Manual, Location = new Point(-3000, 0) };
-        f.Show();
+        using var f = Shown(7);
         var nav = Support.All(f).OfType<NavItem>().ToArray();
         Assert.True(nav[0].Selected);
         Assert.True(Support.All(f).OfType<DarkText>().Single().Parent!.Visible);
@@ -29,9 +36,8 @@ public class MainFormTests
     public void ShotShowsThePageAndSubTab()
     {
         string png = Path.Combine(Support.TempDir(), "shot.png");
-        using (var f = new MainForm(1) { StartPosition = FormStartPosition.Manual, Location = new Point(-3000, 0) })
+        using (var f = Shown(1))
         {
-            f.Show();
             f.SelectDriveTab(1);
             Support.Pump(200);
             f.SaveShot(png);
@@ -98,8 +104,7 @@ public class MainFormTests
         File.WriteAllText(pad, "0 0 0 255 16384 0 0 0\n");
         Environment.SetEnvironmentVariable("ZALRENIX_PAD", pad);
         Environment.SetEnvironmentVariable("ZALRENIX_RUMBLE", rumble);
-        using var f = new MainForm(1) { StartPosition = FormStartPosition.Manual, Location = new Point(-3000, 0) };
-        f.Show();
+        using var f = Shown(1);
         f.SelectDriveTab(1);
         Support.Pump(150);
         File.WriteAllText(pad, "0 4096 0 255 16384 0 0 0\n");
