@@ -136,7 +136,7 @@ public sealed class FlatBtn : Control
         g.FillRectangle(bg, 0, 0, Width, Height);
         // A primary button taller than 50 px gets the large 20 px face; otherwise it uses 11 px.
         using var f = Primary ? Theme.Semi(Height > 50 ? 20 : 11) : Theme.F(10);
-        var sf = new StringFormat { Alignment = StringAlignment.Center,
+        using var sf = new StringFormat { Alignment = StringAlignment.Center,
             LineAlignment = StringAlignment.Center };
         using var tb = new SolidBrush(Enabled ? Color.White : Theme.Faint);
         g.DrawString(Text, f, tb, new RectangleF(0, 0, Width, Height), sf);
@@ -219,9 +219,13 @@ public sealed class Select : Control
         base.OnMouseDown(e);
         // The menu is rebuilt from Items on every press, so edits to the list show up on the next
         // open. Its minimum width matches the control.
+        var font = Theme.F(10);
         var menu = new ToolStripDropDownMenu { BackColor = Theme.Field,
             ForeColor = Theme.Text, Renderer = new DarkRenderer(),
-            ShowImageMargin = false, Font = Theme.F(10), MinimumSize = new Size(Width, 0) };
+            ShowImageMargin = false, Font = font, MinimumSize = new Size(Width, 0) };
+        // Once closed, the menu, its items and its font are released; posted, so a clicked item's
+        // handler runs first.
+        menu.Closed += (_, _) => BeginInvoke(new Action(() => { menu.Dispose(); font.Dispose(); }));
         for (int i = 0; i < Items.Count; i++)
         {
             // This copies the loop variable, since a lambda capturing i itself would see its final
@@ -244,7 +248,7 @@ public sealed class Select : Control
             g.FillRectangle(b, 0, 0, Width, Height);
         using var f = Theme.F(10.5f);
         using var tb = new SolidBrush(Theme.Text);
-        var sf = new StringFormat { LineAlignment = StringAlignment.Center,
+        using var sf = new StringFormat { LineAlignment = StringAlignment.Center,
             Trimming = StringTrimming.EllipsisCharacter };
         g.DrawString(SelectedText2 ?? "", f, tb,
             new RectangleF(12, 0, Width - 38, Height), sf);
