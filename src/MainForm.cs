@@ -202,7 +202,7 @@ public sealed class MainForm : Form
         for (int i = 0; i < Actions.Length; i++)
         {
             lines.Add($"key.{Actions[i].Name}={_keys[i].Vk}");
-            lines.Add($"pad.{Actions[i].Name}={_pads[i].SelectedText2}");
+            lines.Add($"pad.{Actions[i].Name}={_pads[i].SelectedText}");
         }
         Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
         File.WriteAllLines(SettingsPath, lines);

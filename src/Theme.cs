@@ -175,7 +175,7 @@ public sealed class Select : Control
     /// <summary>
     /// This is null for no selection (-1) or an index past the end of Items.
     /// </summary>
-    public string? SelectedText2 => _idx < 0 || _idx >= Items.Count ? null : Items[_idx];
+    public string? SelectedText => _idx < 0 || _idx >= Items.Count ? null : Items[_idx];
 
     public Select() { Height = 38; Width = 230; Cursor = Cursors.Hand;
         SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint
@@ -250,7 +250,7 @@ public sealed class Select : Control
         using var tb = new SolidBrush(Theme.Text);
         using var sf = new StringFormat { LineAlignment = StringAlignment.Center,
             Trimming = StringTrimming.EllipsisCharacter };
-        g.DrawString(SelectedText2 ?? "", f, tb,
+        g.DrawString(SelectedText ?? "", f, tb,
             new RectangleF(12, 0, Width - 38, Height), sf);
         using var ap = new Pen(Theme.Dim, 1.6f);
         int ax = Width - 18, ay = Height / 2;

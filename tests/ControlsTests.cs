@@ -37,7 +37,7 @@ public class ControlsTests
         Assert.Equal((1, 1, 2), (s.SelectedIndex, changed, s.Items.Count));
 
         s.SelectText("LT");
-        Assert.Equal((2, "LT", 3), (s.SelectedIndex, s.SelectedText2, s.Items.Count));
+        Assert.Equal((2, "LT", 3), (s.SelectedIndex, s.SelectedText, s.Items.Count));
     }
 
     [Fact]

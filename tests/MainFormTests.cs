@@ -64,7 +64,7 @@ public class MainFormTests
         using var again = new MainForm(1);
         Assert.Equal((int)Keys.W, Support.All(again).OfType<KeyBox>().First().Vk);
         Assert.Equal((int)Keys.Down, Support.All(again).OfType<KeyBox>().ElementAt(1).Vk);
-        Assert.Equal("Y", Support.All(again).OfType<Select>().Last().SelectedText2);
+        Assert.Equal("Y", Support.All(again).OfType<Select>().Last().SelectedText);
         Assert.Equal(9000, Support.All(again).OfType<PadView>().Single().Deadzone);
         Assert.False(Support.All(again).OfType<FlatBtn>().Single(b => b.Text == "Testar vibração").Enabled);
     }
