@@ -340,7 +340,7 @@ public sealed class Slider : Control
         // Math.Max keeps a Min == Max range from dividing by zero. With Width 280 and value 50 of
         // 0..100, the thumb centre is at 8 + 264 × 50 / 100 = 140.
         float tx = 8 + (float)((Width - 16) * (_v - Min)) / Math.Max(1, Max - Min);
-        using (var base2 = new SolidBrush(Theme.Field)) g.FillRectangle(base2, 8, track - 2, Width - 16, 4);
+        using (var trough = new SolidBrush(Theme.Field)) g.FillRectangle(trough, 8, track - 2, Width - 16, 4);
         using (var fill = new SolidBrush(Theme.Red)) g.FillRectangle(fill, 8, track - 2, tx - 8, 4);
         using var knob = new SolidBrush(Color.White);
         g.FillRectangle(knob, tx - 4, track - 9, 8, 18);
