@@ -69,8 +69,8 @@ public sealed class KeyBox : Control
         var g = e.Graphics;
         Theme.Smooth(g);
         g.Clear(Parent?.BackColor ?? Theme.Bg);
-        var border = _listening ? Theme.Red : _hot ? Theme.FieldHot : Theme.Field;
-        using (var fill = new SolidBrush(border)) g.FillRectangle(fill, 0, 0, Width, Height);
+        var back = _listening ? Theme.Red : _hot ? Theme.FieldHot : Theme.Field;
+        using (var fill = new SolidBrush(back)) g.FillRectangle(fill, 0, 0, Width, Height);
         string txt = _listening ? "Pressione uma tecla…" : NameOf(_vk);
         using var f = Theme.F(10.5f);
         using var brush = new SolidBrush(_listening ? Color.White : Theme.Text);
