@@ -141,7 +141,7 @@ public static class XInputPad
         (1, "↑"), (2, "↓"), (4, "←"), (8, "→"),
     };
 
-    private static readonly ushort[] PhysMasks = { 4096, 8192, 16384, 32768, 256, 512, 64, 128, 16, 32, 1, 2, 4, 8 };
+    private static readonly ushort[] PhysMasks = ButtonNames.Select(b => b.Mask).ToArray();
 
     /// <summary>
     /// Returns an index in PhysMasks order, which matches ButtonNames, or 14 for LT, 15 for RT and
