@@ -47,9 +47,8 @@ static class Program
             var f = new MainForm(tab)
             { StartPosition = FormStartPosition.Manual, Location = new Point(-3000, 0), ShowInTaskbar = false };
             f.Show();
-            int pi;
             // The drive tab is optional and is skipped when missing or not an integer.
-            if (at + 3 < args.Length && int.TryParse(args[at + 3], out pi)) f.SelectDriveTab(pi);
+            if (at + 3 < args.Length && int.TryParse(args[at + 3], out var pi)) f.SelectDriveTab(pi);
             // This pumps messages for about 360 ms so layout and painting finish before the
             // capture.
             for (int i = 0; i < 6; i++) { Application.DoEvents(); Thread.Sleep(60); }
